@@ -18,7 +18,9 @@ builder.Services.AddAuthentication()
     .AddCookie("StudentCookie", options => options.LoginPath = "/StudentLogin");
 
 builder.Services.AddSession();
-builder.Services.AddRazorPages();
+// The page models check their own required fields; a non-nullable property is not required by itself.
+builder.Services.AddRazorPages()
+    .AddMvcOptions(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddSignalR();
 builder.Services.AddHttpClient();
 

@@ -87,7 +87,7 @@ namespace CBT_Application.Pages.Students
                 if (importRows.Count == 0)
                 {
                     FailedCount = Errors.Count;
-                    Message = "No valid students found in the file.";
+                    Message ??= "No valid students found in the file.";
                     MessageType = "error";
                     return Page();
                 }

@@ -40,14 +40,16 @@ namespace CBT_Application.Pages.Subjects
                 return NotFound();
             }
 
-            var subject = await _dbContext.Subjects.FirstOrDefaultAsync(s => s.Id == id);
+            var subject = await _dbContext.Subjects.Include(s => s.Class).FirstOrDefaultAsync(s => s.Id == id);
             if (subject == null)
             {
                 return NotFound();
             }
 
             Id = subject.Id;
-            SubjectName = subject.SubjectName;
+            // The stored name ends with the class name, which saving adds again.
+            var classSuffix = " " + subject.Class?.ClassName;
+            SubjectName = subject.SubjectName.EndsWith(classSuffix) ? subject.SubjectName[..^classSuffix.Length] : subject.SubjectName;
             ClassId = subject.ClassId;
             Description = subject.Description;
             OriginalSubjectName = subject.SubjectName;
