@@ -91,7 +91,7 @@ public sealed class TestApp : WebApplicationFactory<Program>
         db.AddRange(cls, subject);
         for (var i = 1; i <= students; i++)
         {
-            var reg = $"GVC26{i:D3}";
+            var reg = $"GVC{DateTime.UtcNow:yy}{i:D3}";
             db.Students.Add(new Student
             {
                 RegistrationNumber = reg, FirstName = "Student", LastName = $"No{i}", Class = cls,
