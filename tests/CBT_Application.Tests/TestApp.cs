@@ -154,16 +154,24 @@ public static class Http
     public static async Task<string> TextAsync(this HttpResponseMessage response) =>
         WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
 
-    private static async Task<string> TokenAsync(HttpClient client, string page)
+    public static async Task<string> TokenAsync(this HttpClient client, string page)
     {
         var html = await client.HtmlAsync(page);
         return Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
     }
 
-    /// <summary>Opens the page (the path before "?handler=") for its token and posts the fields as its form does.</summary>
+    /// <summary>The page that holds a handler's form: its URL without the handler.</summary>
+    private static string PageOf(string url)
+    {
+        var parts = url.Split('?');
+        var query = parts.Length > 1 ? parts[1].Split('&').Where(p => !p.StartsWith("handler=")).ToArray() : [];
+        return query.Length > 0 ? parts[0] + "?" + string.Join("&", query) : parts[0];
+    }
+
+    /// <summary>Opens the form's page for its token and posts the fields as the form does.</summary>
     public static async Task<HttpResponseMessage> FormAsync(this HttpClient client, string url, params (string Name, string Value)[] fields)
     {
-        var token = await TokenAsync(client, url.Split("?handler=")[0]);
+        var token = await TokenAsync(client, PageOf(url));
         var values = fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)).Append(new("__RequestVerificationToken", token));
         return await client.PostAsync(url, new FormUrlEncodedContent(values));
     }
@@ -173,18 +181,18 @@ public static class Http
     {
         var form = new MultipartFormDataContent
         {
-            { new StringContent(await TokenAsync(client, url.Split("?handler=")[0])), "__RequestVerificationToken" },
+            { new StringContent(await TokenAsync(client, PageOf(url))), "__RequestVerificationToken" },
             { new ByteArrayContent(content), field, fileName }
         };
         foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
         return await client.PostAsync(url, form);
     }
 
-    /// <summary>A fetch() from the page: JSON body, the antiforgery token in the header, JSON back.</summary>
-    public static async Task<JsonElement> JsonAsync(this HttpClient client, string page, string url, object? body = null)
+    /// <summary>A fetch() from a page: JSON body, the page's antiforgery token in the header, JSON back.</summary>
+    public static async Task<JsonElement> JsonAsync(this HttpClient client, string url, string token, object? body = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body ?? new { }) };
-        request.Headers.Add("RequestVerificationToken", await TokenAsync(client, page));
+        request.Headers.Add("RequestVerificationToken", token);
         var response = await client.SendAsync(request);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return await response.Content.ReadFromJsonAsync<JsonElement>();

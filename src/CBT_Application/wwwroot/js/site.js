@@ -11,15 +11,17 @@ function antiforgeryToken() {
     return input ? input.value : '';
 }
 
-// POSTs to one of the page's handlers and returns the JSON answer. body: an object sent as JSON,
-// or a URLSearchParams sent as a form.
+// POSTs to one of the page's handlers (keeping the page's own query) and returns the JSON answer.
+// body: an object sent as JSON, or a URLSearchParams sent as a form.
 async function postHandler(handler, body) {
+    var url = new URL(location.href);
+    url.searchParams.set('handler', handler);
     var headers = { 'RequestVerificationToken': antiforgeryToken() };
     if (!(body instanceof URLSearchParams)) {
         headers['Content-Type'] = 'application/json';
         body = JSON.stringify(body || {});
     }
-    var response = await fetch(location.pathname + '?handler=' + handler, { method: 'POST', headers: headers, body: body });
+    var response = await fetch(url, { method: 'POST', headers: headers, body: body });
     return response.json();
 }
 
