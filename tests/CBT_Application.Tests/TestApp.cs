@@ -7,17 +7,19 @@ using CBT_Application.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CBT_Application.Tests;
 
 /// <summary>The program on its own SQLite file in a temporary folder (also its content root).</summary>
-public sealed class TestApp : WebApplicationFactory<Program>
+public sealed class TestApp(Action<IServiceCollection>? replaceServices = null) : WebApplicationFactory<Program>
 {
     public string Folder { get; } = Directory.CreateTempSubdirectory("cbt-tests-").FullName;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        if (replaceServices != null) builder.ConfigureTestServices(replaceServices);
         builder.UseContentRoot(Folder);
         builder.UseSetting("ConnectionStrings:DefaultConnection", "Data Source=" + Path.Combine(Folder, "cbt.db"));
     }
