@@ -59,8 +59,10 @@ public class CatalogueTests
         await admin.FormAsync($"/Classes/Edit?id={id}", ("Class.Id", id.ToString()), ("Class.ClassName", "JSS 1"), ("Class.Description", "First year"));
         Assert.Contains("JSS 1", await admin.HtmlAsync("/Classes"));
 
+        await app.Db(db => { db.Students.Add(new Student { FirstName = "Ada", LastName = "Obi", ClassId = id }); return db.SaveChangesAsync(); });
         Assert.Equal("/Classes", (await admin.FormAsync($"/Classes/Delete?id={id}")).Headers.Location?.OriginalString);
         Assert.False(await app.Db(db => db.Classes.AnyAsync()));
+        Assert.Null(await app.Db(db => db.Students.Select(s => s.ClassId).SingleAsync()));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
 
 namespace CBT_Application.Models
 {
@@ -18,6 +19,9 @@ namespace CBT_Application.Models
         public string FullName => $"{FirstName} {LastName}";
 
         public int? ClassId { get; set; }
+
+        /// <summary>Deleting a class leaves its students without one (shown as "N/A").</summary>
+        [DeleteBehavior(DeleteBehavior.SetNull)]
         public Class? Class { get; set; }
 
         /// <summary>BCrypt hash; Students/BulkUpload sets it to the hash of the registration number.</summary>
