@@ -1,4 +1,6 @@
+using CBT_Application.Models;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Query;
 
 namespace CBT_Application.Services;
 
@@ -14,15 +16,13 @@ public partial class ExamScoringService
         var end = endTime ?? DateTime.UtcNow;
         var rows = await _db.ExamAttempts
             .Where(a => a.Id == attemptId && a.Status == "InProgress")
-            .ExecuteUpdateAsync(s => s
-                .SetProperty(a => a.Status, "Completed")
-                .SetProperty(a => a.EndTime, end)
-                .SetProperty(a => a.SubmitReason, reason)
-                .SetProperty(a => a.Score, result.ObjectiveScore)
-                .SetProperty(a => a.TotalQuestions, result.ObjectiveTotal)
-                .SetProperty(a => a.TheoryScore, result.TheoryScore)
-                .SetProperty(a => a.TheoryTotal, result.TheoryTotal)
-                .SetProperty(a => a.TheoryPending, result.TheoryPending));
+            .ExecuteUpdateAsync(s =>
+            {
+                SetScores(s, result);
+                s.SetProperty(a => a.Status, "Completed")
+                 .SetProperty(a => a.EndTime, end)
+                 .SetProperty(a => a.SubmitReason, reason);
+            });
         return rows == 1;
     }
 
@@ -30,10 +30,12 @@ public partial class ExamScoringService
     private Task WriteScoresAsync(int attemptId, GradeResult result) =>
         _db.ExamAttempts
             .Where(a => a.Id == attemptId)
-            .ExecuteUpdateAsync(s => s
-                .SetProperty(a => a.Score, result.ObjectiveScore)
-                .SetProperty(a => a.TotalQuestions, result.ObjectiveTotal)
-                .SetProperty(a => a.TheoryScore, result.TheoryScore)
-                .SetProperty(a => a.TheoryTotal, result.TheoryTotal)
-                .SetProperty(a => a.TheoryPending, result.TheoryPending));
+            .ExecuteUpdateAsync(s => SetScores(s, result));
+
+    private static void SetScores(UpdateSettersBuilder<ExamAttempt> s, GradeResult result) => s
+        .SetProperty(a => a.Score, result.ObjectiveScore)
+        .SetProperty(a => a.TotalQuestions, result.ObjectiveTotal)
+        .SetProperty(a => a.TheoryScore, result.TheoryScore)
+        .SetProperty(a => a.TheoryTotal, result.TheoryTotal)
+        .SetProperty(a => a.TheoryPending, result.TheoryPending);
 }
