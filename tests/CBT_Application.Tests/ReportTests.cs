@@ -96,6 +96,9 @@ public class ReportTests
 
         var exact = Text(await admin.HtmlAsync($"/Reports/StudentHistory?SearchTerm={Reg(2)}"));
         Assert.Contains("Maths test Maths JSS1 JSS1 2 / 2 100 3 / 4", exact);
+        Assert.Contains("Maths test Maths JSS1 JSS1 2 / 2 100 3 / 4", Text(await admin.HtmlAsync($"/Reports/StudentHistory?SearchTerm={Reg(2).ToLower()}")));
+        Assert.Contains("No finished exams found for Student No6", Text(await admin.HtmlAsync("/Reports/StudentHistory?SearchTerm=sTUDENT%20no6")));
+        Assert.Contains("No student found matching '_'.", Text(await admin.HtmlAsync("/Reports/StudentHistory?SearchTerm=_")));
         Assert.Contains("6 students match 'Student'. Choose one below.", Text(await admin.HtmlAsync("/Reports/StudentHistory?SearchTerm=Student")));
         Assert.Contains("No finished exams found for Student No6", Text(await admin.HtmlAsync("/Reports/StudentHistory?SearchTerm=No6")));
         Assert.Contains("No student found matching 'zzz'.", Text(await admin.HtmlAsync("/Reports/StudentHistory?SearchTerm=zzz")));

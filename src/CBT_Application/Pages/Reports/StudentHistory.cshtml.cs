@@ -49,12 +49,13 @@ namespace CBT_Application.Pages.Reports
             }
 
             IsSearchExecuted = true;
-            var term = SearchTerm.Trim();
+            // SQLite's LIKE ignores letter case; the term's own % and _ are escaped to match as typed.
+            var term = SearchTerm.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
             var candidates = await _dbContext.Students
                 .AsNoTracking()
                 .Include(s => s.Class)
-                .Where(s => s.RegistrationNumber == term)
+                .Where(s => EF.Functions.Like(s.RegistrationNumber, term, "\\"))
                 .ToListAsync();
 
             if (candidates.Count == 0)
@@ -62,10 +63,10 @@ namespace CBT_Application.Pages.Reports
                 candidates = await _dbContext.Students
                     .AsNoTracking()
                     .Include(s => s.Class)
-                    .Where(s => s.RegistrationNumber.Contains(term)
-                             || s.FirstName.Contains(term)
-                             || s.LastName.Contains(term)
-                             || (s.FirstName + " " + s.LastName).Contains(term))
+                    .Where(s => EF.Functions.Like(s.RegistrationNumber, "%" + term + "%", "\\")
+                             || EF.Functions.Like(s.FirstName, "%" + term + "%", "\\")
+                             || EF.Functions.Like(s.LastName, "%" + term + "%", "\\")
+                             || EF.Functions.Like(s.FirstName + " " + s.LastName, "%" + term + "%", "\\"))
                     .OrderBy(s => s.LastName)
                     .ThenBy(s => s.FirstName)
                     .Take(21)
