@@ -2,6 +2,8 @@ using System.Net;
 using System.Text.Json;
 using CBT_Application.Models;
 using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing.Handlers;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 
@@ -236,21 +238,25 @@ public class StudentTests
     }
 
     [Fact]
-    public async Task A_hub_event_reaches_the_boards_watching_that_exam_only()
+    public async Task A_hub_event_reaches_the_boards_watching_that_exam_only_and_only_staff_watch_or_send_actions()
     {
         using var app = new TestApp();
         await app.LicenseAsync();
         var seed = await app.SeedAsync();
         var attemptId = await app.AttemptAsync(seed, 0, "InProgress", "B", null);
-        HubConnection Connect() => new HubConnectionBuilder().WithUrl("http://localhost/monitorHub", o =>
+        await app.AdminAsync();
+        var cookies = new CookieContainer();
+        await app.CreateDefaultClient(new CookieContainerHandler(cookies)).FormAsync("/Login", ("Email", "admin@test.school"), ("Password", "Admin#123"));
+        HubConnection Connect(bool admin) => new HubConnectionBuilder().WithUrl("http://localhost/monitorHub", o =>
         {
             o.HttpMessageHandlerFactory = _ => app.Server.CreateHandler();
             o.Transports = HttpTransportType.LongPolling;
             o.Headers["X-Device-ID"] = "test-device";
+            if (admin) o.Headers["Cookie"] = cookies.GetCookieHeader(new Uri("http://localhost"));
         }).Build();
-        await using var board = Connect();
-        await using var otherBoard = Connect();
-        await using var exam = Connect();
+        await using var board = Connect(admin: true);
+        await using var otherBoard = Connect(admin: true);
+        await using var exam = Connect(admin: false);
         var received = new TaskCompletionSource<JsonElement>();
         var otherReceived = false;
         board.On<JsonElement>("ReceiveStudentProgress", p => received.TrySetResult(p));
@@ -265,5 +271,12 @@ public class StudentTests
         Assert.Equal((attemptId, Reg(1), 1), (progress.GetProperty("attemptId").GetInt32(), progress.GetProperty("studentRegNumber").GetString(), progress.GetProperty("answeredCount").GetInt32()));
         await Task.Delay(500);
         Assert.False(otherReceived);
+
+        var action = new TaskCompletionSource<JsonElement>();
+        board.On<JsonElement>("AdminAction", a => action.TrySetResult(a));
+        await Assert.ThrowsAsync<HubException>(() => exam.InvokeAsync("AdminActionExecuted", seed.ExamId, "EndAttempt", "Fake"));
+        await Assert.ThrowsAsync<HubException>(() => exam.InvokeAsync("JoinExamRoom", seed.ExamId));
+        await otherBoard.InvokeAsync("AdminActionExecuted", seed.ExamId, "ResetAttempt", "Reset.");
+        Assert.Equal("Reset.", (await action.Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("message").GetString());
     }
 }

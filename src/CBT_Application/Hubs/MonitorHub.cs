@@ -1,4 +1,5 @@
 using CBT_Application.Data;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 
@@ -13,6 +14,7 @@ namespace CBT_Application.Hubs
             _dbContext = dbContext;
         }
 
+        [Authorize(Roles = "Admin")]
         public async Task JoinExamRoom(int examId)
         {
             await Groups.AddToGroupAsync(Context.ConnectionId, $"exam_{examId}");
@@ -88,6 +90,7 @@ namespace CBT_Application.Hubs
                 });
         }
 
+        [Authorize(Roles = "Admin")]
         public async Task AdminActionExecuted(int examId, string action, string message)
         {
             await Clients.Group($"exam_{examId}").SendAsync("AdminAction",
