@@ -195,6 +195,22 @@ public class StudentTests
         await app.Db(db => db.Exams.ExecuteUpdateAsync(s => s.SetProperty(e => e.IsActive, false)));
         Assert.Equal("FINISHED", (await Call(student, seed, token2, "Ping")).GetProperty("error").GetString());
         Assert.Equal("ExamStopped", (await Attempt(app)).SubmitReason);
+
+        // A page left open after the stop submits its answers: they are refused and the stop stands.
+        await app.Db(async db =>
+        {
+            db.ExamAttempts.RemoveRange(db.ExamAttempts);
+            await db.Exams.ExecuteUpdateAsync(s => s.SetProperty(e => e.IsActive, true));
+            await db.SaveChangesAsync();
+        });
+        var token3 = await student.TokenAsync($"/StudentExam?ExamId={seed.ExamId}");
+        await app.Db(db => db.Exams.ExecuteUpdateAsync(s => s.SetProperty(e => e.IsActive, false)));
+        await student.PostAsync($"/StudentExam?ExamId={seed.ExamId}&handler=SubmitExam", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["answersJson"] = JsonSerializer.Serialize(new[] { new { questionId = seed.QuestionIds[0], selectedOption = "B" } }),
+            ["__RequestVerificationToken"] = token3
+        }));
+        Assert.Equal(("ExamStopped", 0), ((await Attempt(app)).SubmitReason, await app.Db(db => db.StudentAnswers.CountAsync())));
     }
 
     [Fact]

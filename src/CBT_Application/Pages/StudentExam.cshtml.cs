@@ -322,15 +322,15 @@ namespace CBT_Application.Pages
                 var now = DateTime.UtcNow;
                 var deadline = ExamScoringService.DeadlineUtc(attempt.StartTime, attempt.CreatedAt, attempt.Exam.DurationMinutes);
 
-                // Bulk answers, but never trust them past the server deadline (small skew grace).
+                // Bulk answers, but never trust them once the exam is stopped or past the server deadline (small skew grace).
                 var incoming = ParseAnswers(answersJson);
-                if (incoming != null && now <= deadline.AddSeconds(60))
+                if (incoming != null && attempt.Exam.IsActive && now <= deadline.AddSeconds(60))
                     await SaveBulkAnswersAsync(attempt.Id, attempt.Exam, incoming);
 
                 var timeUp = now >= deadline.AddSeconds(-5);
 
                 await _scoring.GradeAttemptAsync(attempt.Id,
-                    timeUp ? "TimeUp" : "Manual",
+                    !attempt.Exam.IsActive ? "ExamStopped" : timeUp ? "TimeUp" : "Manual",
                     now > deadline ? deadline : null);
 
                 return RedirectToPage("/StudentExamResults", new { attemptId = attempt.Id });
