@@ -95,6 +95,15 @@ public class BuildTests
         var signedIn = await client.FormAsync("/Login", ("Email", "head@gvc.school"), ("Password", "Head#2026"));
         Assert.Equal("/", signedIn.Headers.Location?.OriginalString);
         Assert.Contains("Signed in as head@gvc.school", await client.HtmlAsync("/"));
+
+        var anonymous = app.Browser();
+        var again = await anonymous.PostAsync("/Setup?handler=CreateAdmin", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["SchoolName"] = "Other", ["AdminEmail"] = "other@gvc.school", ["AdminPassword"] = "Other#2026",
+            ["__RequestVerificationToken"] = await anonymous.TokenAsync("/Login")
+        }));
+        Assert.Contains("An admin account already exists.", await again.TextAsync());
+        Assert.Equal((1, "Green Valley College"), (await app.Db(db => db.Users.CountAsync()), await app.Db(db => db.Schools.Select(x => x.SchoolName).SingleAsync())));
     }
 
     [Fact]

@@ -149,6 +149,12 @@ namespace CBT_Application.Pages
                 return Page();
             }
 
+            if (await _dbContext.Users.AnyAsync())
+            {
+                ErrorMessage = "An admin account already exists. Please sign in.";
+                return Page();
+            }
+
             var adminUser = new IdentityUser { UserName = AdminEmail, Email = AdminEmail };
             var result = await _userManager.CreateAsync(adminUser, AdminPassword);
             if (!result.Succeeded)
