@@ -240,18 +240,18 @@ public class CatalogueTests
         using var _ = app;
         var seed = await app.SeedAsync();
         (string, string)[] target = [("ClassId", seed.ClassId.ToString()), ("SubjectId", seed.SubjectId.ToString()), ("QuestionType", "Objective")];
-        var csv = Encoding.UTF8.GetBytes("Question,OptionA,OptionB,OptionC,OptionD,CorrectAnswer\nCapital of France?,Paris,Rome,Lagos,Accra,a\nBad key?,1,2,3,4,E\n");
+        var csv = Encoding.UTF8.GetBytes("Question,OptionA,OptionB,OptionC,OptionD,CorrectAnswer\nCapital of France?,Paris,Rome,Lagos,Accra,a\nBad key?,1,2,3,4,E\n\"Larger, 2 or 3?\",2,3,\"both, equally\",none,b\n");
 
         var fromCsv = await (await admin.UploadAsync("/Questions/BulkUpload", "ExcelFile", "q.csv", csv, target)).TextAsync();
-        Assert.Contains("Successfully imported 1 questions. 1 rows failed.", fromCsv);
+        Assert.Contains("Successfully imported 2 questions. 1 rows failed.", fromCsv);
         Assert.Contains("Line 3: Correct answer must be A, B, C, or D.", fromCsv);
 
         var xlsx = Sheet(["Question", "OptionA", "OptionB", "OptionC", "OptionD", "CorrectAnswer"], ["Largest planet?", "Mars", "Jupiter", "Venus", "Earth", "B"]);
         Assert.Contains("Successfully imported 1 questions.", await (await admin.UploadAsync("/Questions/BulkUpload", "ExcelFile", "q.xlsx", xlsx, target)).TextAsync());
 
         var imported = await app.Db(db => db.Questions.Where(q => q.Id > seed.QuestionIds.Max()).OrderBy(q => q.Id)
-            .Select(q => new ValueTuple<int?, string?>(q.QuestionNumber, q.CorrectAnswer)).ToListAsync());
-        Assert.Equal([(4, "A"), (5, "B")], imported);
+            .Select(q => new ValueTuple<int?, string?, string?>(q.QuestionNumber, q.CorrectAnswer, q.OptionC)).ToListAsync());
+        Assert.Equal([(4, "A", "Lagos"), (5, "B", "both, equally"), (6, "B", "Venus")], imported);
 
         var template = await (await admin.GetAsync("/Questions/BulkUpload?handler=DownloadTemplate")).Content.ReadAsByteArrayAsync();
         var theory = await (await admin.UploadAsync("/Questions/BulkUpload", "ExcelFile", "t.xlsx", template,

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CBT_Application.Data;
 using CBT_Application.Models;
+using CBT_Application.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -135,7 +136,7 @@ namespace CBT_Application.Pages.Questions
                     }
 
                     // Parse header to find column indices
-                    var headers = headerLine.Split(',').Select(h => h.Trim().ToLower()).ToArray();
+                    var headers = CsvLine.Split(headerLine).Select(h => h.Trim().ToLower()).ToArray();
                     int textIndex = Array.FindIndex(headers, h => h == "question" || h == "questiontext" || h == "text");
                     int optAIndex = Array.FindIndex(headers, h => h == "optiona" || h == "a");
                     int optBIndex = Array.FindIndex(headers, h => h == "optionb" || h == "b");
@@ -157,7 +158,7 @@ namespace CBT_Application.Pages.Questions
                         var line = await reader.ReadLineAsync();
                         if (string.IsNullOrWhiteSpace(line)) continue;
 
-                        var parts = line.Split(',').Select(p => p.Trim()).ToArray();
+                        var parts = CsvLine.Split(line).Select(p => p.Trim()).ToArray();
                         
                         if (parts.Length < textIndex + 1)
                         {
@@ -187,7 +188,7 @@ namespace CBT_Application.Pages.Questions
                                 errors.Add($"Line {lineNumber}: All options are required for objective questions.");
                                 continue;
                             }
-                            if (string.IsNullOrEmpty(correct) || !"ABCD".Contains(correct))
+                            if (string.IsNullOrEmpty(correct) || correct.Length > 1 || !"ABCD".Contains(correct))
                             {
                                 errors.Add($"Line {lineNumber}: Correct answer must be A, B, C, or D.");
                                 continue;
@@ -271,7 +272,7 @@ namespace CBT_Application.Pages.Questions
                                 errors.Add($"Row {row}: All options are required for objective questions.");
                                 continue;
                             }
-                            if (string.IsNullOrEmpty(correct) || !"ABCD".Contains(correct))
+                            if (string.IsNullOrEmpty(correct) || correct.Length > 1 || !"ABCD".Contains(correct))
                             {
                                 errors.Add($"Row {row}: Correct answer must be A, B, C, or D.");
                                 continue;

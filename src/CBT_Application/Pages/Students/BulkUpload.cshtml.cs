@@ -1,5 +1,6 @@
 using CBT_Application.Data;
 using CBT_Application.Models;
+using CBT_Application.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -173,9 +174,9 @@ namespace CBT_Application.Pages.Students
                     MessageType = "success";
                 }
             }
-            catch (DbUpdateException)
+            catch (DbUpdateException ex)
             {
-                Message = "The import could not be completed because a registration number conflict occurred. Please try again.";
+                Message = $"The import could not be completed: {(ex.InnerException ?? ex).Message} Please try again.";
                 MessageType = "error";
             }
             catch (Exception ex)
@@ -199,8 +200,7 @@ namespace CBT_Application.Pages.Students
                 return;
             }
 
-            var headers = headerLine
-                .Split(',')
+            var headers = CsvLine.Split(headerLine)
                 .Select(h => h.Trim().Trim('\uFEFF').ToLowerInvariant())
                 .ToArray();
 
@@ -220,7 +220,7 @@ namespace CBT_Application.Pages.Students
                 var line = await reader.ReadLineAsync();
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
-                var values = line.Split(',').Select(v => v.Trim()).ToArray();
+                var values = CsvLine.Split(line).Select(v => v.Trim()).ToArray();
                 var maxIndex = Math.Max(firstNameIndex, lastNameIndex);
 
                 if (values.Length <= maxIndex)
