@@ -128,6 +128,7 @@ namespace CBT_Application.Pages.Questions
             // Local counters
             int localUploadedCount = 0;
             int localFailedCount = 0;
+            var replacedFiles = new List<string>();
 
             try
             {
@@ -180,7 +181,7 @@ namespace CBT_Application.Pages.Questions
                             if (!string.IsNullOrEmpty(question.ImagePath))
                             {
                                 string oldFilePath = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", question.ImagePath.TrimStart('/'));
-                                if (System.IO.File.Exists(oldFilePath)) System.IO.File.Delete(oldFilePath);
+                                replacedFiles.Add(oldFilePath);
                             }
 
                             question.ImagePath = $"/uploads/questions/{fileName}";
@@ -193,6 +194,12 @@ namespace CBT_Application.Pages.Questions
                 if (localUploadedCount > 0)
                 {
                     await _dbContext.SaveChangesAsync();
+                }
+
+                // Old images go only once the questions point at their new ones.
+                foreach (var oldFilePath in replacedFiles)
+                {
+                    if (System.IO.File.Exists(oldFilePath)) System.IO.File.Delete(oldFilePath);
                 }
 
                 UploadedCount = localUploadedCount;

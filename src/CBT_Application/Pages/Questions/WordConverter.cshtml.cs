@@ -31,7 +31,15 @@ namespace CBT_Application.Pages.Questions
             {
                 await wordFile.CopyToAsync(stream);
                 stream.Position = 0;
-                blocks = ParseWordDocument(stream);
+                try
+                {
+                    blocks = ParseWordDocument(stream);
+                }
+                catch (Exception)
+                {
+                    ErrorMessage = "The file could not be read as a Word document.";
+                    return Page();
+                }
             }
             if (!blocks.Any())
             {

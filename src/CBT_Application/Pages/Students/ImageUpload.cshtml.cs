@@ -110,8 +110,9 @@ namespace CBT_Application.Pages.Students
                                 }
 
                                 using (var fileStream = new FileStream(filePath, FileMode.Create))
+                                using (var entryStream = entry.Open())
                                 {
-                                    await entry.Open().CopyToAsync(fileStream);
+                                    await entryStream.CopyToAsync(fileStream);
                                 }
 
                                 // Auto-link: Update the student's ImagePath in database if student exists
