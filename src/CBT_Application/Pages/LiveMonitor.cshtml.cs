@@ -609,7 +609,7 @@ namespace CBT_Application.Pages
                 }
                 else
                 {
-                    row.MaxMarks = q.MaxScore > 0 ? q.MaxScore : 10;
+                    row.MaxMarks = q.MaxScore > 0 ? q.MaxScore : ExamScoringService.DefaultTheoryMarks;
                     row.Chosen = Shorten(a?.AnswerText, 300);
 
                     if (a != null && !string.IsNullOrWhiteSpace(a.AnswerText))

@@ -324,7 +324,7 @@ namespace CBT_Application.Pages
 
                 // Bulk answers, but never trust them once the exam is stopped or past the server deadline (small skew grace).
                 var incoming = ParseAnswers(answersJson);
-                if (incoming != null && attempt.Exam.IsActive && now <= deadline.AddSeconds(60))
+                if (incoming != null && attempt.Exam.IsActive && now <= deadline.AddSeconds(ExamScoringService.DeadlineGraceSeconds))
                     await SaveBulkAnswersAsync(attempt.Id, attempt.Exam, incoming);
 
                 var timeUp = now >= deadline.AddSeconds(-5);
@@ -449,7 +449,7 @@ namespace CBT_Application.Pages
             var deadline = ExamScoringService.DeadlineUtc(attempt.StartTime, attempt.CreatedAt, attempt.Exam.DurationMinutes);
 
             // Grace past the deadline so fetch/network delay doesn't cost honest answers.
-            if (now > deadline.AddSeconds(60))
+            if (now > deadline.AddSeconds(ExamScoringService.DeadlineGraceSeconds))
             {
                 await _scoring.GradeAttemptAsync(attempt.Id, "TimeUp", deadline);
                 return (null, Finished(attempt.Id));

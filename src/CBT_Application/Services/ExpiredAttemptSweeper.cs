@@ -96,7 +96,7 @@ namespace CBT_Application.Services
                 string? reason       = null;
                 DateTime? actualStart = null;
 
-                if (now > deadline.AddSeconds(60))
+                if (now > deadline.AddSeconds(ExamScoringService.DeadlineGraceSeconds))
                 {
                     reason      = "TimeUp";
                     actualStart = deadline;
