@@ -535,7 +535,7 @@ namespace CBT_Application.Pages
             // Upsert that survives a lost race (UNIQUE(AttemptId, QuestionId)):
             // find-or-update; if another request inserts the row in between,
             // the retry path updates it instead.
-            for (var attempt = 0; attempt < 3; attempt++)
+            for (var retry = 0; retry < 3; retry++)
             {
                 try
                 {
@@ -575,7 +575,7 @@ namespace CBT_Application.Pages
                     await _dbContext.SaveChangesAsync();
                     return null;
                 }
-                catch (DbUpdateException) when (attempt < 2)
+                catch (DbUpdateException) when (retry < 2)
                 {
                     _dbContext.ChangeTracker.Clear();
                 }

@@ -93,13 +93,13 @@ namespace CBT_Application.Services
                 //   ExamStopped — exam is no longer active. Proctor's decision.
                 //
                 // TimeUp wins when both are true.
-                string? reason       = null;
-                DateTime? actualStart = null;
+                string? reason    = null;
+                DateTime? endTime = null;
 
                 if (now > deadline.AddSeconds(ExamScoringService.DeadlineGraceSeconds))
                 {
-                    reason      = "TimeUp";
-                    actualStart = deadline;
+                    reason  = "TimeUp";
+                    endTime = deadline;
                 }
                 else if (FinishAttemptsWhenExamStopped && !a.IsActive)
                 {
@@ -111,7 +111,7 @@ namespace CBT_Application.Services
                 try
                 {
                     var result = await scoring.GradeAttemptAsync(
-                        a.Id, reason, actualStart);
+                        a.Id, reason, endTime);
 
                     if (result?.Finalized == true) finalized++;
                 }

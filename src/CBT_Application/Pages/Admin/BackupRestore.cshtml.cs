@@ -42,7 +42,7 @@ namespace CBT_Application.Pages.Admin
             return Page();
         }
 
-        public IActionResult OnPostDeleteBackupAsync(string fileName)
+        public IActionResult OnPostDeleteBackup(string fileName)
         {
             var (success, message) = _backupService.DeleteBackup(fileName);
             Message = message;

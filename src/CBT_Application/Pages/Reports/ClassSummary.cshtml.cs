@@ -50,12 +50,12 @@ namespace CBT_Application.Pages.Reports
 
         public async Task OnGetAsync()
         {
-            var classesTask = await _dbContext.Classes
+            var classes = await _dbContext.Classes
                 .AsNoTracking()
                 .OrderBy(c => c.ClassName)
                 .ToListAsync();
 
-            ClassList = new SelectList(classesTask, "Id", "ClassName", ClassId);
+            ClassList = new SelectList(classes, "Id", "ClassName", ClassId);
 
             if (ClassId.HasValue && ClassId.Value > 0)
             {

@@ -93,10 +93,10 @@ namespace CBT_Application.Pages.Subjects
             }
 
             // Verify the class exists
-            var classExists = await _dbContext.Classes
+            var selectedClass = await _dbContext.Classes
                 .FirstOrDefaultAsync(c => c.Id == ClassId);
             
-            if (classExists == null)
+            if (selectedClass == null)
             {
                 ModelState.AddModelError("ClassId", "Selected class does not exist.");
                 var classes = await _dbContext.Classes
@@ -106,7 +106,7 @@ namespace CBT_Application.Pages.Subjects
                 return Page();
             }
 
-            subjectToUpdate.SubjectName = SubjectName.Trim() + " " + classExists.ClassName;
+            subjectToUpdate.SubjectName = SubjectName.Trim() + " " + selectedClass.ClassName;
             subjectToUpdate.ClassId = ClassId;
             subjectToUpdate.Description = Description;
 
