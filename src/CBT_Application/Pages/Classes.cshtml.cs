@@ -22,11 +22,9 @@ namespace CBT_Application.Pages
         /// </summary>
         public async Task OnGetAsync()
         {
-            var classes = await _dbContext.Classes
+            Classes = await _dbContext.Classes
                 .OrderBy(c => c.ClassName)
                 .ToListAsync();
-
-            this.Classes = classes;
         }
     }
 }

@@ -449,7 +449,7 @@ namespace CBT_Application.Pages
                     row.SubmitReason = attempt.SubmitReason;
                     row.AnsweredCount = answeredByAttempt.GetValueOrDefault(attempt.Id);
                     row.ViolationCount = violationsByAttempt.GetValueOrDefault(attempt.Id);
-                    row.StartTime = AsUtc(attempt.StartTime ?? (DateTime?)attempt.CreatedAt);
+                    row.StartTime = AsUtc(attempt.StartTime ?? attempt.CreatedAt);
                     row.EndTime = AsUtc(attempt.EndTime);
                     row.LastActivity = AsUtc(attempt.LastActivity ?? attempt.StartTime);
 

@@ -13,7 +13,7 @@ namespace CBT_Application.Pages
 
         public List<Question> Questions { get; set; } = new();
 
-        // ?? Pagination properties ??
+        // Pagination properties
         [BindProperty(SupportsGet = true)]
         public int CurrentPage { get; set; } = 1;
         public int PageSize { get; set; } = 15; // questions per page
@@ -23,7 +23,7 @@ namespace CBT_Application.Pages
             _dbContext = dbContext;
         }
 
-        // ?? Filters ??
+        // Filters
         public SelectList SubjectList { get; set; }
         [BindProperty(SupportsGet = true)]
         public int? SubjectFilter { get; set; }
@@ -56,7 +56,7 @@ namespace CBT_Application.Pages
                 query = query.Where(q => q.QuestionType == TypeFilter);
             }
 
-            // ? Calculate pagination totals
+            // Calculate pagination totals
             TotalCount = await query.CountAsync();
             TotalPages = (int)Math.Ceiling(TotalCount / (double)PageSize);
 
@@ -66,7 +66,7 @@ namespace CBT_Application.Pages
             if (CurrentPage > TotalPages && TotalPages > 0)
                 CurrentPage = TotalPages;
 
-            // ? Fetch paginated data
+            // Fetch paginated data
             Questions = await query
                 .OrderBy(q => q.Subject.SubjectName)
                 .ThenBy(q => q.Id)
@@ -74,7 +74,7 @@ namespace CBT_Application.Pages
                 .Take(PageSize)
                 .ToListAsync();
 
-            // ? Dropdown lists
+            // Dropdown lists
             var subjects = await _dbContext.Subjects
                 .Include(s => s.Class)
                 .AsNoTracking()

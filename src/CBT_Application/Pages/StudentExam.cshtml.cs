@@ -161,8 +161,7 @@ namespace CBT_Application.Pages
                 return RedirectToPage("/StudentExamResults", new { attemptId = Attempt.Id });
             }
 
-            var attemptToUse = Attempt;
-            Attempt = attemptToUse ?? await GetOrCreateAttemptAsync(studentId);
+            Attempt ??= await GetOrCreateAttemptAsync(studentId);
             var attemptId = Attempt.Id;
 
             // ---- Deadline: the single source of truth for the countdown ----

@@ -101,7 +101,7 @@ public class RankingModel : PageModel
         // score share a rank, e.g. 1, 2, 2, 4
         var pos = 0;
         var rank = 0;
-        var pctPrev = (decimal?)null;
+        decimal? pctPrev = null;
         int? theoryPrev = null;
         foreach (var r in ranked)
         {

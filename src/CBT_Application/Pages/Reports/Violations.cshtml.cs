@@ -70,14 +70,12 @@ namespace CBT_Application.Pages.Reports
         public async Task OnGetAsync()
         {
             // 1. Load Exams for Dropdown
-            var allExams = await _dbContext.Exams
+            Exams = await _dbContext.Exams
                 .AsNoTracking()
                 .Include(e => e.Subject)
                 .Include(e => e.Class)
                 .OrderByDescending(e => e.CreatedAt)
                 .ToListAsync();
-
-            Exams = allExams;
             ExamList = new SelectList(Exams, "Id", "Title", ExamId);
 
             // 2. School Header Info
